@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using DMSHelper;
 
@@ -20,7 +21,8 @@ string hardwareCode = MD5Handler.GetMD5Hash(args[5]);
 string fileName = new FolderHelper(new Program()).LocalFileFullPath("license.json");
 result = dms.GetLicenseFile(url + "/license_file", licenseId, hardwareCode, fileName);
 Console.WriteLine($"GetLicenseFile: {result}, {dms.LicensesFileResult}, error {dms.LicensesFileError}");
-Console.WriteLine($"{fileName}: '{Encoding.UTF8.GetString(FileHelper.LoadBytesFromBytesFile(fileName))}'");
+if (File.Exists(fileName))
+    Console.WriteLine($"{fileName}: '{Encoding.UTF8.GetString(FileHelper.LoadBytesFromBytesFile(fileName))}'");
 
 result = await dms.PatchInstanceCodeAsync(url + "/instance_codes/" + licenseId, licenseId, hardwareCode, username);
 Console.WriteLine($"PatchInstanceCodeAsync: {result}, {dms.PatchInstanceCodeResult}, {dms.PatchInstanceCodeContent}");

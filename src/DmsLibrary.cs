@@ -39,14 +39,15 @@ namespace DMSHelper
         public object PatchInstanceCodeData = null;
 
         /// <summary>
-        /// Milliseconds. It is used both as HttpClient.Timeout and as the interval of the wait
-        /// timers in the synchronous wrappers.
+        /// Milliseconds, HttpClient's own default of 100 seconds unless a constructor sets it. It
+        /// is used both as HttpClient.Timeout and as the interval of the wait timers in the
+        /// synchronous wrappers.
         /// </summary>
-        private double timeout = 0;
+        private double timeout = 100000;
         /// <summary>
         /// Cleared by timer_Elapsed, or by a non-201 license response, to end the wait loops.
         /// </summary>
-        private bool isWorking = false;
+        private volatile bool isWorking = false;
         private string privateInstanceKey = string.Empty;
         private string privateLicenseKey = string.Empty;
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
@@ -123,7 +124,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside GetAccessTokenInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside GetAccessTokenInternal. ");
                 }
             }
             // A null status (exception) also compares unequal to OK, so it yields true.
@@ -170,7 +171,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside GetAccessTokenInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside GetAccessTokenInternal. ");
                 }
             }
             return result != HttpStatusCode.OK;
@@ -253,7 +254,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside GetInstanceCodesInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside GetInstanceCodesInternal. ");
                     if (ex.InnerException != null)
                         logger.Error(ex.InnerException.Message);
                 }
@@ -299,7 +300,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside GetInstanceCodesInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside GetInstanceCodesInternal. ");
                 }
             }
             return result != HttpStatusCode.OK;
@@ -361,15 +362,15 @@ namespace DMSHelper
                         JObject jsonObjects = JObject.Parse(responseString);
                         JArray jsonObject1 = (JArray)jsonObjects["license_codes"];
                         var arrayObject1 = jsonObject1.ToObject<IList<object>>();
-                        // Replaced on every pass of the loop below. Only the modules of the last
-                        // license_codes entry reach LicensesFileList. For example, entries with 2
-                        // and 3 modules give a list of 3.
+                        // Made on the first pass of the loop below and filled by every pass, so the
+                        // modules of all license_codes entries reach LicensesFileList. For example,
+                        // entries with 2 and 3 modules give a list of 5.
                         List<object> licenses = null;
                         LicensesFileList = new List<object>();
                         foreach (var jobject in arrayObject1)
                         {
                             JObject jsonObject = JObject.Parse(jobject.ToString());
-                            licenses = new List<object>();
+                            licenses = licenses ?? new List<object>();
                             foreach (var license1 in (JArray)jsonObject["dms_modules"])
                             {
                                 licenses.Add(license1);
@@ -396,7 +397,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside GetLicenseFileInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside GetLicenseFileInternal. ");
                     System.Diagnostics.Debug.WriteLine("Error inside GetLicenseFileInternal. " + ex.Message);                    
                     // An exception returns false before statusCode is inspected, even when the
                     // server has already answered.
@@ -418,7 +419,7 @@ namespace DMSHelper
         }
 
         /// <summary>
-        /// Returns the module list of the last license code entry. On a 400 the list is null while
+        /// Returns the modules of all license code entries. On a 400 the list is null while
         /// the method still returns true.
         /// </summary>
         public bool GetLicenseFile(string url, string license_id, string hardware_code, out object licenses, string computer_name = "", string version_number = "", bool only_one_license = false, bool cloud_server = false)
@@ -471,8 +472,8 @@ namespace DMSHelper
         }
 
         /// <summary>
-        /// Writes the raw 201 body to fileName, replacing any existing file. After a 400 an empty
-        /// file is written. File errors are not caught here and reach the caller.
+        /// Writes the raw 201 body to fileName, replacing any existing file. After a 400 the file is
+        /// left as it was. File errors are not caught here and reach the caller.
         /// </summary>
         public bool GetLicenseFile(string url, string license_id, string hardware_code, string fileName, string computer_name = "", string version_number = "", bool only_one_license = false, bool cloud_server = false)
         {
@@ -488,7 +489,7 @@ namespace DMSHelper
                     {
                     }
                     timer.Enabled = false;
-                    if (LicensesFileResult != null)
+                    if (LicensesFileResult == HttpStatusCode.Created)
                     {
                         System.Diagnostics.Debug.WriteLine("LicensesFileResult: " + LicensesFileResult.ToString());
                         var licensesFileContentFull = LicensesFileContentFull;
@@ -498,7 +499,7 @@ namespace DMSHelper
                     }
                     else
                     {
-                        System.Diagnostics.Debug.WriteLine("LicensesFileResult: NULL");
+                        System.Diagnostics.Debug.WriteLine("LicensesFileResult: " + (LicensesFileResult?.ToString() ?? "NULL"));
                     }
                 }
             }
@@ -554,7 +555,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside PatchInstanceCodeInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside PatchInstanceCodeInternal. ");
                 }
             }
             return result != HttpStatusCode.OK;
@@ -597,7 +598,7 @@ namespace DMSHelper
                 }
                 catch (Exception ex)
                 {
-                    logger.Error($"Error inside PatchInstanceCodeInternal. ", ex.Message);
+                    logger.Error(ex, $"Error inside PatchInstanceCodeInternal. ");
                 }
             }
             return result != HttpStatusCode.OK;

@@ -11,7 +11,7 @@ namespace DMSHelper
         /// </summary>
         public static string GetMD5Hash(string input)
         {
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
             byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
             byte[] hash = md5.ComputeHash(inputBytes);
             StringBuilder sb = new StringBuilder();
@@ -27,7 +27,7 @@ namespace DMSHelper
         /// </summary>
         public static byte[] GetRawMD5Hash(string input)
         {
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
             byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
             byte[] hash = md5.ComputeHash(inputBytes);
             return hash;

@@ -40,14 +40,25 @@ namespace DMSHelper.Tests
             Assert.False(await dms.GetAccessTokenAsync(url + "/token", "alice", "secret", Client));
             Assert.Equal(HttpStatusCode.OK, dms.AccessTokenResult);
             Assert.NotEqual(token["access_token"], dms.AccessTokenData["access_token"]);
+
+            // The parameterless constructor's timeout is valid for the timer and for HttpClient.
+            var byDefault = new DMSLibrary();
+            Assert.True(byDefault.GetAccessToken(url + "/token", "alice", "secret", Client, out _));
+            Assert.False(await byDefault.GetAccessTokenAsync(url + "/token", "alice", "secret", Client));
         }
 
         [Fact]
-        public void AccessTokenIsRefusedForAnEmptyPassword()
+        public void AccessTokenIsRefusedForAnEmptyPasswordOrAClosedPort()
         {
             Assert.False(dms.GetAccessToken(url + "/token", "alice", "", Client, out var token));
             Assert.Equal(HttpStatusCode.BadRequest, dms.AccessTokenResult);
             Assert.Equal("password is required", token["error_description"]);
+
+            // No data comes back, so the call waits out its timeout; the timer thread must end it.
+            int closedPort = LicensingServerFixture.FreePort();
+            var failing = Task.Run(() => new DMSLibrary(200).GetAccessToken($"http://127.0.0.1:{closedPort}/token", "alice", "secret", Client, out _));
+            Assert.True(failing.Wait(10000));
+            Assert.False(failing.Result);
         }
 
         [Fact]
@@ -86,7 +97,7 @@ namespace DMSHelper.Tests
             string fileName = Path.Combine(folder, "license.json");
             File.WriteAllText(fileName, "old license");
             Assert.True(dms.GetLicenseFile(url + "/license_file", "L-100", "", fileName));
-            Assert.Equal("", File.ReadAllText(fileName));
+            Assert.Equal("old license", File.ReadAllText(fileName));
             Assert.Contains("license_id and hardware_code are required", dms.LicensesFileError);
         }
 
