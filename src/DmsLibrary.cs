@@ -208,7 +208,7 @@ namespace DMSHelper
 
         public async Task<bool> GetInstanceCodesAsync(string url, string license_id, string client_name, string access_token)
         {
-            var result = await GetLInstanceCodesInternalAsync(url, license_id, client_name, access_token);
+            var result = await GetInstanceCodesInternalAsync(url, license_id, client_name, access_token);
             return result;
         }
 
@@ -216,7 +216,7 @@ namespace DMSHelper
         /// Empty license_id or client_name leaves that query parameter out. Any parameters already
         /// in url are kept and overwritten by key. Returns true when the status was not OK.
         /// </summary>
-        private async Task<bool> GetLInstanceCodesInternalAsync(string url, string license_id, string client_name, string access_token)
+        private async Task<bool> GetInstanceCodesInternalAsync(string url, string license_id, string client_name, string access_token)
         {
             HttpStatusCode? result = null;
             InstanceCodesResult = null;
@@ -264,7 +264,7 @@ namespace DMSHelper
         /// <summary>
         /// Blocking variant. Unlike the async one, it always sets both query parameters.
         /// </summary>
-        private bool GetLInstanceCodesInternal(string url, string license_id, string client_name, string access_token)
+        private bool GetInstanceCodesInternal(string url, string license_id, string client_name, string access_token)
         {
             HttpStatusCode? result = null;
             InstanceCodesResult = null;
