@@ -360,20 +360,20 @@ namespace DMSHelper
                         LicensesFileContent = responseString;
                         logger.Debug($"LicensesFileContent set to: {responseString}");
                         JObject jsonObjects = JObject.Parse(responseString);
-                        JArray jsonObject1 = (JArray)jsonObjects["license_codes"];
-                        var arrayObject1 = jsonObject1.ToObject<IList<object>>();
+                        JArray licenseCodes = (JArray)jsonObjects["license_codes"];
+                        var licenseCodeList = licenseCodes.ToObject<IList<object>>();
                         // Made on the first pass of the loop below and filled by every pass, so the
                         // modules of all license_codes entries reach LicensesFileList. For example,
                         // entries with 2 and 3 modules give a list of 5.
                         List<object> licenses = null;
                         LicensesFileList = new List<object>();
-                        foreach (var jobject in arrayObject1)
+                        foreach (var jobject in licenseCodeList)
                         {
                             JObject jsonObject = JObject.Parse(jobject.ToString());
                             licenses = licenses ?? new List<object>();
-                            foreach (var license1 in (JArray)jsonObject["dms_modules"])
+                            foreach (var module in (JArray)jsonObject["dms_modules"])
                             {
-                                licenses.Add(license1);
+                                licenses.Add(module);
                             }
                         }
                         // With an empty license_codes array, licenses is still null here. AddRange
