@@ -492,8 +492,7 @@ namespace DMSHelper
                     if (LicensesFileResult == HttpStatusCode.Created)
                     {
                         System.Diagnostics.Debug.WriteLine("LicensesFileResult: " + LicensesFileResult.ToString());
-                        var licensesFileContentFull = LicensesFileContentFull;
-                        File.WriteAllText(fileName, licensesFileContentFull);
+                        File.WriteAllText(fileName, LicensesFileContentFull);
                         logger.Info($"GetLicenseFile saved to the file: {fileName}");
                         System.Diagnostics.Debug.WriteLine($"GetLicenseFile saved to the file: {fileName}");
                     }
@@ -528,18 +527,11 @@ namespace DMSHelper
                 try
                 {
                 client.Timeout = TimeSpan.FromMilliseconds(timeout);
-                // The builder and query built here are not used by the request; only url and json
-                // are sent.
-                UriBuilder builder = new UriBuilder();
-                    builder.Port = -1;
-                NameValueCollection query = HttpUtility.ParseQueryString(builder.Query);
-                query["instance_key"] = instance_key;
                 string json = string.Format("{{\"instance_key\":\"{0}\"}}", instance_key);
-                Uri uri = new Uri(url);
                 var method = new HttpMethod("PATCH");
                 var request = new HttpRequestMessage(method, url)
                 {
-                    Content = new StringContent(json.ToString(), Encoding.UTF8, "application/json")
+                    Content = new StringContent(json, Encoding.UTF8, "application/json")
                 };
                     logger.Debug($"building request content for PatchInstanceCodeInternal: {request.Content.ToString()}");
                     logger.Debug($"building request url for PatchInstanceCodeInternal: {url}");                
@@ -573,16 +565,11 @@ namespace DMSHelper
             {
                 try
                 {
-                    UriBuilder builder = new UriBuilder();
-                    builder.Port = -1;
-                    NameValueCollection query = HttpUtility.ParseQueryString(builder.Query);
-                    query["instance_key"] = instance_key;
                     string json = string.Format("{{\"instance_key\":\"{0}\"}}", instance_key);
-                    Uri uri = new Uri(url);
                     var method = new HttpMethod("PATCH");
                     var request = new HttpRequestMessage(method, url)
                     {
-                        Content = new StringContent(json.ToString(), Encoding.UTF8, "application/json")
+                        Content = new StringContent(json, Encoding.UTF8, "application/json")
                     };
                     logger.Debug($"building request content for PatchInstanceCodeInternal: {request.Content.ToString()}");
                     logger.Debug($"building request url for PatchInstanceCodeInternal: {url}");
