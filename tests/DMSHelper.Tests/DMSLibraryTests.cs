@@ -48,7 +48,7 @@ namespace DMSHelper.Tests
         }
 
         [Fact]
-        public void AccessTokenIsRefusedForAnEmptyPasswordOrAClosedPort()
+        public async Task AccessTokenIsRefusedForAnEmptyPasswordOrAClosedPort()
         {
             Assert.False(dms.GetAccessToken(url + "/token", "alice", "", Client, out var token));
             Assert.Equal(HttpStatusCode.BadRequest, dms.AccessTokenResult);
@@ -57,8 +57,8 @@ namespace DMSHelper.Tests
             // No data comes back, so the call waits out its timeout; the timer thread must end it.
             int closedPort = LicensingServerFixture.FreePort();
             var failing = Task.Run(() => new DMSLibrary(200).GetAccessToken($"http://127.0.0.1:{closedPort}/token", "alice", "secret", Client, out _));
-            Assert.True(failing.Wait(10000));
-            Assert.False(failing.Result);
+            Assert.Same(failing, await Task.WhenAny(failing, Task.Delay(10000)));
+            Assert.False(await failing);
         }
 
         [Fact]
